@@ -40,6 +40,7 @@ namespace WinSCP
     {
         public string Name, FilePermissions;
         public long Length;
+        public bool IsDirectory;
         public DateTime LastWriteTime;
     }
 
@@ -144,13 +145,13 @@ namespace WinSCP
             var directory = new RemoteDirectoryInfo();
             if (this.ftp == null) {
                 directory.Files.AddRange(this.sftp.ListDirectory(path).Where(f => f.Name != "." && f.Name != "..")
-                    .Select(f => new RemoteFileInfo { Name = f.Name, Length = f.IsDirectory ? 0 : f.Length,
+                    .Select(f => new RemoteFileInfo { Name = f.Name, IsDirectory = f.IsDirectory, Length = f.Length,
                         FilePermissions = f.Attributes.ToString().Substring(1, 9), LastWriteTime = f.LastWriteTime }));
             }
             else if (this.ftp.DirectoryExists(path)) {
                 directory.Files.AddRange(this.ftp.GetListing(path).Select(f => new RemoteFileInfo { Name = f.Name,
-                    Length = f.Type == FtpObjectType.Directory ? 0 : f.Size, FilePermissions = f.RawPermissions.Substring(1),
-                    LastWriteTime = f.Modified }));
+                    IsDirectory = f.Type == FtpObjectType.Directory, Length = f.Size,
+                    FilePermissions = f.RawPermissions.Substring(1), LastWriteTime = f.Modified }));
             }
             else throw new IOException(path + " is no directory");
             return directory;

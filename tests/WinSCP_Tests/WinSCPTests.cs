@@ -69,7 +69,7 @@ namespace WinSCP_Tests
         [InlineData("ftp", 2121)]
         [InlineData("sftp", 2222)]
         public void FolderJobsWorkAndReportFailures(string mode, int port) {
-            string local = Local("12345"), name = Path.GetFileName(local), file = mode + "/" + name;
+            string local = Local(""), name = Path.GetFileName(local), file = mode + "/" + name;
             this.Connect(mode, port);
             Assert.Equal(0, this.winscp.CreateDir(mode));
             Assert.Equal(0, this.winscp.CreateDir(mode + "/sub"));

@@ -139,7 +139,7 @@ namespace WinSCP_Interface
                 ArrayList Dirs = new ArrayList();
                 
                 foreach (RemoteFileInfo fileinfo in directory.Files) {
-                    if (fileinfo.Length == 0) {
+                    if (fileinfo.IsDirectory) {
                         Dirs.Add(fileinfo);
                     }
                     else {
